@@ -601,14 +601,9 @@ namespace Obnovex.Dordavo
                 mySettings.BeginNotifications(this);
 
                 // Ignore the page dirty messages made in ReadSettings.
-                IDisposable idisp = myIgnorePageDirty.Lock();
-                try
+                using (myIgnorePageDirty.Lock())
                 {
                     ReadSettings(mySettings);
-                }
-                finally
-                {
-                    idisp.Dispose();
                 }
             }
         }
