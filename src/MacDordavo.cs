@@ -128,13 +128,13 @@ namespace Obnovex.Dordavo
             [In] DeviceMode mode,
             [In] Int32 has10BitHardware)
         {
-            theCultureInfo = new System.Globalization.CultureInfo(lcid);
+            theCultureInfo = new CultureInfo(lcid);
             DeviceMode = mode;
             myBiasBar.Minimum = 0;
             myBiasBar.Maximum = 15;
             myLatencyBar.Minimum = -30;
             myLatencyBar.Maximum = 30;
-            myHas10BitHardware = (has10BitHardware != 0) ? true : false;
+            myHas10BitHardware = has10BitHardware != 0;
         }
 
         public void AddVideoConfigID(SDIVideoConfigID id)
