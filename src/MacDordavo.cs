@@ -91,7 +91,7 @@ namespace Obnovex.Dordavo
         // Private members.
         //
         private Settings mySettings;
-        private DeviceMode DeviceMode = (DeviceMode)(-1);
+        private DeviceMode myDeviceMode = (DeviceMode)(-1);
         private bool myHas10BitHardware;
 
         // Use these combo boxes for both preview and capture.
@@ -129,7 +129,7 @@ namespace Obnovex.Dordavo
             [In] Int32 has10BitHardware)
         {
             theCultureInfo = new CultureInfo(lcid);
-            DeviceMode = mode;
+            myDeviceMode = mode;
             myBiasBar.Minimum = 0;
             myBiasBar.Maximum = 15;
             myLatencyBar.Minimum = -30;
@@ -155,15 +155,15 @@ namespace Obnovex.Dordavo
         protected override void OnLoad(EventArgs args)
         {
             base.OnLoad(args);
-            if (DeviceMode == DeviceMode.Preview)
+            if (myDeviceMode == DeviceMode.Preview)
             {
                 OnLoadPreview();
             }
-            else if (DeviceMode == DeviceMode.Recorder)
+            else if (myDeviceMode == DeviceMode.Recorder)
             {
                 OnLoadPrint();
             }
-            else if (DeviceMode == DeviceMode.Capture)
+            else if (myDeviceMode == DeviceMode.Capture)
             {
                 OnLoadCapture();
             }
@@ -541,12 +541,12 @@ namespace Obnovex.Dordavo
         private void UpdateVideoFormatSelection()
         {
             int i = 0;
-            if (DeviceMode == DeviceMode.Preview)
+            if (myDeviceMode == DeviceMode.Preview)
             {
                 mySettings.GetInt32("PreviewVideoFormatID",
                     1u, out i);
             }
-            else if (DeviceMode == DeviceMode.Capture)
+            else if (myDeviceMode == DeviceMode.Capture)
             {
                 mySettings.GetInt32("CaptureVideoFormatID",
                     4u, out i);
@@ -569,7 +569,7 @@ namespace Obnovex.Dordavo
         private void UpdateAudioFormatSelection()
         {
             int i = 0;
-            if (DeviceMode != DeviceMode.Capture)
+            if (myDeviceMode != DeviceMode.Capture)
             {
                 return;
             }
@@ -651,7 +651,7 @@ namespace Obnovex.Dordavo
         //
         private void HandlePreviewBiasChanged(Object sender, System.EventArgs args)
         {
-            if (DeviceMode != DeviceMode.Preview)
+            if (myDeviceMode != DeviceMode.Preview)
             {
                 return;
             }
@@ -661,7 +661,7 @@ namespace Obnovex.Dordavo
 
         private void HandleRecEngageDelayChanged(Object sender, System.EventArgs args)
         {
-            if (DeviceMode != DeviceMode.Recorder)
+            if (myDeviceMode != DeviceMode.Recorder)
             {
                 return;
             }
@@ -671,7 +671,7 @@ namespace Obnovex.Dordavo
 
         private void HandleCaptureLatencyChanged(Object sender, System.EventArgs args)
         {
-            if (DeviceMode != DeviceMode.Capture)
+            if (myDeviceMode != DeviceMode.Capture)
             {
                 return;
             }
@@ -698,7 +698,7 @@ namespace Obnovex.Dordavo
         protected void ReadSettings(ISettingsEx settings)
         {
             uint instanceID;
-            if (DeviceMode == DeviceMode.Preview)
+            if (myDeviceMode == DeviceMode.Preview)
             {
                 instanceID = 1u;
                 UpdateVideoFormatSelection();
@@ -719,7 +719,7 @@ namespace Obnovex.Dordavo
                 myUse10BitButton.Checked = use10Bit;
                 myUse8BitButton.Checked = !use10Bit;
             }
-            else if (DeviceMode == DeviceMode.Recorder)
+            else if (myDeviceMode == DeviceMode.Recorder)
             {
                 instanceID = 2u;
                 uint delay = 0;
@@ -727,7 +727,7 @@ namespace Obnovex.Dordavo
                 myLatencyBar.Value = (int)delay;
                 HandleRecEngageDelayChanged(null, null);
             }
-            else if (DeviceMode == DeviceMode.Capture)
+            else if (myDeviceMode == DeviceMode.Capture)
             {
                 instanceID = 4u;
                 UpdateVideoFormatSelection();
@@ -756,7 +756,7 @@ namespace Obnovex.Dordavo
             uint instanceID;
             using (myIgnoreSettingsMsgs.Lock())
             {
-                if (DeviceMode == DeviceMode.Preview)
+                if (myDeviceMode == DeviceMode.Preview)
                 {
                     instanceID = 1u;
                     VideoFormatItem videoFormat
@@ -773,13 +773,13 @@ namespace Obnovex.Dordavo
                     settings.SetBool("Preview10Bit",
                         instanceID, myUse10BitButton.Checked);
                 }
-                else if (DeviceMode == DeviceMode.Recorder)
+                else if (myDeviceMode == DeviceMode.Recorder)
                 {
                     instanceID = 2u;
                     settings.SetUInt32("RecEngageDelay",
                         instanceID, (uint)myLatencyBar.Value);
                 }
-                else if (DeviceMode == DeviceMode.Capture)
+                else if (myDeviceMode == DeviceMode.Capture)
                 {
                     instanceID = 4u;
                     VideoFormatItem videoFormat
